@@ -356,7 +356,7 @@ namespace Valheim_Leylines
                 {
                     if (args.Args.Length > 1)
                     {
-                        var dest = String.Join(" ", new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
+                        var dest = String.Join(" ", (IEnumerable<string>)new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
                         ZRoutedRpc.instance.InvokeRoutedRPC("RequestGodTeleport", new object[] { dest });
                     }
                 }, true);
