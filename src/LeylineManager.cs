@@ -125,9 +125,9 @@ namespace Valheim_Leylines
                 return null;
             }
 
-            if (dest != null && !string.IsNullOrEmpty(dest.GetString(Leyline.leylineRandomDest)))
+            if (dest != null && dest != srcZDO && !string.IsNullOrEmpty(dest.GetString(Leyline.leylineRandomDest)))
             {
-                // dest points at a random leyline, so nobody can enter
+                // dest points at a random leyline, so nobody else can enter
                 return null;
             }
 

@@ -56,6 +56,22 @@ namespace Valheim_Leylines.Tests
         }
 
         [Fact]
+        public void UnstableConduitTakesItsRiderToOneOfItsTargets()
+        {
+            Play.Start();
+            Play.Do("god");
+            Play.Build("home", 0, 0);
+            Play.Build("mine", 20, 0);
+            Play.Build("chaos", 40, 0);
+            Play.Do("use", "__r home", "use", "__r mine", "use", "__r gone", "wait 1");
+
+            Play.Do("say home", "wait 2.1");
+            Assert.Equal(new Vector3(40, 0, 0), Play.Position);
+            Play.Do("say chaos", "wait 2.1");
+            Assert.Contains(Play.Position, new[] { Vector3.zero, new Vector3(20, 0, 0) });
+        }
+
+        [Fact]
         public void RemovedConduitIsNeitherListedNorReached()
         {
             Play.Start();
