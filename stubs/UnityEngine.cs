@@ -36,7 +36,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            var go = obj as GameObject ?? ((Component)obj).gameObject;
+            var go = (GameObject)obj;
             go.m_live = false;
             GameObject.s_all.Remove(go);
             MonoBehaviour.Forget(go);
@@ -109,7 +109,7 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
-        public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
+        public override string name => m_gameObject.name;
 
         public T GetComponent<T>()
         {
@@ -236,8 +236,6 @@ namespace UnityEngine
     {
         public const float deltaTime = 0.02f;
         internal static double s_now;
-
-        public static float time => (float)s_now;
 
         // Lets the given game time pass, one frame at least.
         public static void Advance(float seconds)
