@@ -33,7 +33,6 @@ namespace Valheim_Leylines.Example
         {
             var player = Player.m_localPlayer;
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var hover = player.GetHoverObject();
             if (TextInput.IsVisible())
             {
                 TextInput.instance.OnEnter(line);
@@ -72,6 +71,7 @@ namespace Valheim_Leylines.Example
             }
             else if (words[0] == "use" || words[0] == "look" || words[0] == "remove")
             {
+                var hover = player.GetHoverObject();
                 if (hover == null)
                 {
                     Console.WriteLine("No conduit in reach");
