@@ -112,6 +112,7 @@ namespace Valheim_Leylines
         {
             public static void Postfix(Player __instance)
             {
+                Leyline.holdPlayer = false;
                 if (leylinePrefab != null)
                 {
                     AddToHammer(leylinePrefab);

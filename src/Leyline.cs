@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -162,8 +163,10 @@ namespace Valheim_Leylines
                 if (text.ToLower().StartsWith("__w "))
                 {
                     var txt = text.Substring(4);
-                    var rad = float.Parse(txt);
-                    m_nview.InvokeRPC("SetWardRadius", rad);
+                    if (float.TryParse(txt, NumberStyles.Float, CultureInfo.InvariantCulture, out var rad))
+                    {
+                        m_nview.InvokeRPC("SetWardRadius", rad);
+                    }
                 }
                 else if (text.ToLower().StartsWith("__r "))
                 {
@@ -432,7 +435,7 @@ namespace Valheim_Leylines
             }
         }
         
-        private static bool holdPlayer = false;
+        internal static bool holdPlayer = false;
         static IEnumerator DelayedTeleport(Player p, Vector3 pos, Quaternion rot, float delay)
         {
             yield return new WaitForSeconds(delay);

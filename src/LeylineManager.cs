@@ -308,7 +308,7 @@ namespace Valheim_Leylines
 
         public static bool IsAdminRPC(ZNetPeer peer)
         {
-            if (ZNet.instance.IsServer() && Player.m_localPlayer != null)
+            if (ZNet.instance.IsServer() && Player.m_localPlayer != null && peer == null)
             {
                 return true;
             }

@@ -21,6 +21,9 @@ namespace Valheim_Leylines.Tests
             Assert.Contains("\nchaos -> (20.00, 0.00, 0.00) :: <color=green>[ONLINE]</color> <color=purple>[UNSTABLE]</color>\n", listing);
             Assert.Contains("\nbroken -> (40.00, 0.00, 0.00) :: <color=orange>[DAMAGED]</color> \n", listing);
             Assert.Contains("\n<keyless platform> -> (60.00, 0.00, 0.00) :: <color=red>[DISCONNECTED]</color> \n", listing);
+
+            ZNet.instance.m_peers.Add(new ZNetPeer(2, "guest"));
+            Assert.Equal("You are not admin\n", Play.Shown(() => ZRoutedRpc.instance.HandleRoutedRPC(2, "RequestLeylineList")));
         }
 
         [Fact]
@@ -34,6 +37,9 @@ namespace Valheim_Leylines.Tests
 
             Assert.Equal("Couldn't find leyline: nowhere\n", Play.Do("leyline_tp nowhere"));
             Assert.Equal("", Play.Do("leyline_tp"));
+
+            ZNet.instance.m_peers.Add(new ZNetPeer(2, "guest"));
+            Assert.Equal("You are not admin\n", Play.Shown(() => ZRoutedRpc.instance.HandleRoutedRPC(2, "RequestGodTeleport", "home")));
         }
 
         [Fact]

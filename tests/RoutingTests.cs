@@ -26,6 +26,14 @@ namespace Valheim_Leylines.Tests
             Play.Do("wait 1", "say home", "wait 2");
             Assert.Equal(Vector3.zero, Play.Position);
             Assert.Equal(new Vector3(20, 0, 0), profile.m_customSpawnPoint);
+
+            // the player dies during the delay; the next one spawns free
+            Play.Do("wait 1", "say mine");
+            ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+            var next = new GameObject("Player");
+            Player.m_localPlayer = next.AddComponent<Player>();
+            Player.m_localPlayer.OnSpawned();
+            Assert.True(next.AddComponent<PlayerController>().TakeInput());
         }
 
         [Fact]
