@@ -606,11 +606,17 @@ public class Game : MonoBehaviour
         Terminal.InitTerminal();
         if (localPlayer)
         {
-            var player = new GameObject("Player");
-            player.AddComponent<PlayerController>();
-            player.AddComponent<Talker>();
-            Player.m_localPlayer = player.AddComponent<Player>();
-            Player.m_localPlayer.OnSpawned();
+            SpawnPlayer();
         }
+    }
+
+    // The local player spawns, at the start and again after a death.
+    public static void SpawnPlayer()
+    {
+        var player = new GameObject("Player");
+        player.AddComponent<PlayerController>();
+        player.AddComponent<Talker>();
+        Player.m_localPlayer = player.AddComponent<Player>();
+        Player.m_localPlayer.OnSpawned();
     }
 }

@@ -30,10 +30,8 @@ namespace Valheim_Leylines.Tests
             // the player dies during the delay; the next one spawns free
             Play.Do("wait 1", "say mine");
             ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
-            var next = new GameObject("Player");
-            Player.m_localPlayer = next.AddComponent<Player>();
-            Player.m_localPlayer.OnSpawned();
-            Assert.True(next.AddComponent<PlayerController>().TakeInput());
+            Game.SpawnPlayer();
+            Assert.True(Player.m_localPlayer.GetComponent<PlayerController>().TakeInput());
         }
 
         [Fact]
