@@ -108,7 +108,7 @@ namespace Valheim_Leylines
         }
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
-        public static class Player_Awake_Patch
+        public static class Player_OnSpawned_Patch
         {
             public static void Postfix(Player __instance)
             {
