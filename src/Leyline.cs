@@ -149,7 +149,7 @@ namespace Valheim_Leylines
 
         public string GetText()
         {
-            if (!(m_nview != null))
+            if (m_nview == null)
             {
                 return "";
             }
@@ -309,8 +309,8 @@ namespace Valheim_Leylines
 
         public static bool ProximityCheck(Vector3 leylinePos, Quaternion leylineRot, Vector3 playerPos)
         {
-            Vector3 vector = leylineRot * Vector3.up;
-            return Vector3.Distance(playerPos, leylinePos + vector * 0.3f) < activationRange;
+            Vector3 up = leylineRot * Vector3.up;
+            return Vector3.Distance(playerPos, leylinePos + up * 0.3f) < activationRange;
         }
 
         public static void fixupEffect(GameObject go)
@@ -393,7 +393,7 @@ namespace Valheim_Leylines
             if(IsOnline() && ProximityCheck(player.transform.position))
             {
                 // player is in range
-                if(player.IsTeleportable() == true)
+                if(player.IsTeleportable())
                 {
                     if(!player.IsTeleporting())
                     {
